@@ -24,6 +24,7 @@ namespace CrackRadio
 
         internal static ManualLogSource Log;
         internal static ConfigEntry<bool> IncludeVanilla;
+        internal static ConfigEntry<float> Volume, ShelfOffset;
 
         void Awake()
         {
@@ -33,7 +34,12 @@ namespace CrackRadio
             var folder = Config.Bind("Radio", "Folder", "CustomRadio",
                 "Station folders live here (relative to the CRACK folder, or a full path). One sub-folder per station; its MP3 / OGG / WAV files play in name order.");
 
+            Volume = Config.Bind("Radio", "Volume", 1f, "Multiplier of the game's radio volume for custom and stream stations.");
+            ShelfOffset = Config.Bind("Cart", "ShelfOffset", 0f, "Metres added to the radio's height on the golf cart's shelf.");
+
             ModHandshake.Install(Guid);
+            Net.Init();
+            Loudness.LoadCache(Path.Combine(Paths.CachePath, "CrackRadio.loudness.txt"));
             Stations.Scan(Path.Combine(Paths.GameRootPath, folder.Value));
             new Harmony(Guid).PatchAll(typeof(Plugin).Assembly);
 
@@ -41,6 +47,7 @@ namespace CrackRadio
             go.hideFlags = HideFlags.HideAndDontSave;
             DontDestroyOnLoad(go);
             go.AddComponent<Stations.Loader>();
+            go.AddComponent<Relay>();
             Log.LogInfo(Name + " " + Version + " loaded, " + Stations.Custom.Count + " custom station(s), " + Stations.Count + " total");
         }
     }
@@ -51,6 +58,9 @@ namespace CrackRadio
         public readonly string Name;
         public readonly string[] Files;
         public readonly List<AudioClip> Tracks = new List<AudioClip>();
+        public readonly List<float> Gains = new List<float>();
+        public string Url;
+        public StreamFeed Feed;
         public readonly RadioStation Slot;
         public bool Ready;
         double[] _starts;
@@ -82,23 +92,28 @@ namespace CrackRadio
             if (n < 0) n = ~n - 1;
             n = Mathf.Clamp(n, 0, Tracks.Count - 1);
             Slot.clip = Tracks[n];
+            Slot.volume = Mathf.Clamp01(Loudness.VanillaVolume * Gains[n] * Plugin.Volume.Value);
             return Math.Max(0, playhead - _starts[n]);
         }
     }
 
     internal static class Stations
     {
+        // Custom is the list in use: the player's own stations (Own), or the host's once joined.
         internal static readonly List<Station> Custom = new List<Station>();
+        static readonly List<Station> Own = new List<Station>();
+        static bool? hostVanilla;
         static readonly Dictionary<RadioStation, Station> bySlot = new Dictionary<RadioStation, Station>();
-        static readonly string[] audioExts = { ".mp3", ".ogg", ".wav" };
+        static readonly string[] audioExts = { ".mp3", ".ogg", ".wav" }, linkExts = { ".url", ".m3u", ".pls" };
 
-        internal static int Count => Math.Max(1, (Plugin.IncludeVanilla.Value || Custom.Count == 0 ? 4 : 0) + Custom.Count);
+        internal static int Offset => hostVanilla ?? (Plugin.IncludeVanilla.Value || Custom.Count == 0) ? 4 : 0;
+        internal static int Count => Math.Max(1, Offset + Custom.Count);
 
         internal static Station Of(RadioStation slot) => slot != null && bySlot.TryGetValue(slot, out var s) ? s : null;
 
         internal static RadioStation[] Build(RadioStation[] vanilla)
         {
-            var list = Plugin.IncludeVanilla.Value || Custom.Count == 0 ? vanilla.ToList() : new List<RadioStation>();
+            var list = Offset > 0 ? vanilla.ToList() : new List<RadioStation>();
             list.AddRange(Custom.Select(s => s.Slot));
             return list.ToArray();
         }
@@ -118,26 +133,69 @@ namespace CrackRadio
                     "Make one folder here per radio station and put MP3, OGG or WAV files in it.\r\n" +
                     "Stations are ordered by folder name, songs by file name. A leading number such as\r\n" +
                     "\"01 - \" is left off the radio's display. Everyone in the lobby should have the same\r\n" +
-                    "folders and files, or you will hear different music.\r\n");
+                    "folders and files, or you will hear different music.\r\n" +
+                    "A folder holding a .url, .m3u or .pls file with an http(s) link instead of audio files plays that internet radio stream.\r\n");
             foreach (var dir in Directory.GetDirectories(root).OrderBy(d => d, StringComparer.OrdinalIgnoreCase))
             {
                 var files = Directory.GetFiles(dir)
                     .Where(f => audioExts.Contains(Path.GetExtension(f).ToLowerInvariant()))
                     .OrderBy(f => f, StringComparer.OrdinalIgnoreCase).ToArray();
                 string name = DisplayName(dir);
-                if (files.Length == 0 || name.Length == 0) continue;
-                var s = new Station(name, files);
-                Custom.Add(s);
-                bySlot[s.Slot] = s;
+                string url = files.Length > 0 ? null : Directory.GetFiles(dir).Where(f => linkExts.Contains(Path.GetExtension(f).ToLowerInvariant()))
+                    .Select(f => System.Text.RegularExpressions.Regex.Match(File.ReadAllText(f), @"https?://[^\s""'<>]+").Value).FirstOrDefault(u => u.Length > 0);
+                if ((files.Length == 0 && url == null) || name.Length == 0) continue;
+                var s = new Station(name, files) { Url = url };
+                if (url != null) s.Feed = new StreamFeed(s.Slot);
+                else bySlot[s.Slot] = s;
+                Own.Add(s);
             }
+            Custom.AddRange(Own);
+        }
+
+        internal static ListMsg HostList() => new ListMsg
+        {
+            Vanilla = Offset > 0,
+            Names = Custom.Select(s => s.Name).ToArray(),
+            Streams = Custom.Select(s => s.Feed != null).ToArray(),
+        };
+
+        // Lines the stations up with the host's: the player's own station of that name and kind, else a silent one.
+        internal static void UseHost(ListMsg m)
+        {
+            var list = new List<Station>();
+            for (int i = 0; i < m.Names.Length; i++)
+            {
+                var s = Own.FirstOrDefault(o => o.Name == m.Names[i] && (o.Feed != null) == m.Streams[i] && !list.Contains(o)) ?? new Station(m.Names[i], new string[0]);
+                if (m.Streams[i] && s.Feed == null) s.Feed = new StreamFeed(s.Slot);
+                list.Add(s);
+            }
+            hostVanilla = m.Vanilla;
+            Use(list);
+            Plugin.Log.LogInfo("Using the host's " + Count + " station(s): " + string.Join(", ", m.Names));
+        }
+
+        internal static void UseLocal()
+        {
+            if (hostVanilla == null) return;
+            hostVanilla = null;
+            Use(Own);
+        }
+
+        static void Use(List<Station> list)
+        {
+            foreach (var s in Custom) if (!list.Contains(s) && !Own.Contains(s)) s.Feed?.Destroy();
+            Custom.Clear();
+            Custom.AddRange(list);
+            foreach (var radio in UnityEngine.Object.FindObjectsByType<Radio>(FindObjectsSortMode.None)) RadioPatches.Rebuild(radio);
         }
 
         internal sealed class Loader : MonoBehaviour
         {
             IEnumerator Start()
             {
-                foreach (var s in Custom)
+                foreach (var s in Own)
                 {
+                    if (s.Feed != null) continue;
                     foreach (var f in s.Files) yield return Load(s, f);
                     s.Finish();
                     var minutes = s.Tracks.Sum(t => t.length) / 60f;
@@ -162,6 +220,9 @@ namespace CrackRadio
                     }
                     clip.name = Path.GetFileNameWithoutExtension(file);
                     s.Tracks.Add(clip);
+                    float db;
+                    if (!Loudness.Cached(file, out db)) db = Loudness.Measure(file, clip);
+                    s.Gains.Add(Loudness.Gain(db, clip.channels));
                 }
             }
         }
@@ -171,11 +232,18 @@ namespace CrackRadio
     static class RadioPatches
     {
         internal static int MaxIndex = 63;
+        static readonly Dictionary<Radio, RadioStation[]> vanilla = new Dictionary<Radio, RadioStation[]>();
 
         [HarmonyPostfix, HarmonyPatch("Awake")]
         static void Awake(Radio __instance)
         {
+            vanilla[__instance] = StationsRef(__instance);
             StationsRef(__instance) = Stations.Build(StationsRef(__instance));
+        }
+
+        internal static void Rebuild(Radio radio)
+        {
+            if (vanilla.TryGetValue(radio, out var four)) StationsRef(radio) = Stations.Build(four);
         }
 
         [HarmonyPostfix, HarmonyPatch("OnStartServer")]
