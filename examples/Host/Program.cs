@@ -113,7 +113,8 @@ public sealed class World
         var text = "stations: " + string.Join(", ", list.Select((s, i) => i + " " + s.nameKey));
         var src = Radio.Source;
         if (!Radio.NetworkisOn || src.clip == null) return text + "\nplaying: nothing";
-        return text + $"\nplaying: station {Radio.Networkstation} '{list[Radio.Networkstation].nameKey}', clip '{src.clip.name}', time {src.time:0.00}, volume {src.volume:0.00}, level {Level(src.clip, src.time):0.0} dB";
+        int at = Mathf.Clamp(Radio.Networkstation, 0, list.Length - 1);
+        return text + $"\nplaying: station {at} '{list[at].nameKey}', clip '{src.clip.name}', time {src.time:0.00}, volume {src.volume:0.00}, level {Level(src.clip, src.time):0.0} dB";
     }
 
     /// <summary>Loudness of the quarter second of the clip just behind the given time.</summary>
