@@ -35,13 +35,27 @@ public sealed class World
         box.center = new Vector3(0, 0.05f, 0);
         box.size = new Vector3(0.4f, 0.3f, 0.2f);
 
+        Bed = Cart(true, CartCargoBed.CargoKind.Box);
+        Lobby = new GameObject("SteamLobby").AddComponent<SteamLobby>();
+
+        // Let the plugin load its stations before taking commands.
+        var end = DateTime.UtcNow.AddSeconds(60);
+        do { Engine.Frame(); Thread.Sleep(1); } while (Engine.Busy && DateTime.UtcNow < end);
+    }
+
+    /// <summary>A golf cart whose cargo bed has four slots on the bed and two up on a shelf, over a board when asked.</summary>
+    public static CartCargoBed Cart(bool board, CartCargoBed.CargoKind kind)
+    {
         var cart = new GameObject("GolfCart").AddComponent<GolfCart>().transform;
         cart.position = new Vector3(10, 0, 5);
         cart.rotation = Quaternion.Euler(0, 30, 0);
-        var board = new GameObject("ShelfBoard").AddComponent<BoxCollider>();
-        board.transform.parent = cart;
-        board.transform.localPosition = new Vector3(0, 1.1f, -0.4f);
-        board.size = new Vector3(1, 0.05f, 0.5f);
+        if (board)
+        {
+            var box = new GameObject("ShelfBoard").AddComponent<BoxCollider>();
+            box.transform.parent = cart;
+            box.transform.localPosition = new Vector3(0, 1.1f, -0.4f);
+            box.size = new Vector3(1, 0.05f, 0.5f);
+        }
         var bed = new GameObject("CargoBed");
         bed.transform.parent = cart;
         bed.transform.localPosition = new Vector3(0, 0.4f, -0.8f);
@@ -52,15 +66,12 @@ public sealed class World
             slot.parent = bed.transform;
             slot.localPosition = i < 4 ? new Vector3(-0.45f + 0.3f * i, 0.2f, 0) : new Vector3(-0.2f + 0.4f * (i - 4), 0.9f, 0.4f);
         }
-        Bed = bed.AddComponent<CartCargoBed>();
-        Lobby = new GameObject("SteamLobby").AddComponent<SteamLobby>();
-
-        // Let the plugin load its stations before taking commands.
-        var end = DateTime.UtcNow.AddSeconds(60);
-        do { Engine.Frame(); Thread.Sleep(1); } while (Engine.Busy && DateTime.UtcNow < end);
+        var made = bed.AddComponent<CartCargoBed>();
+        made.Accepts = kind;
+        return made;
     }
 
-    static T Spawn<T>(string name) where T : Component, new()
+    public static T Spawn<T>(string name) where T : Component, new()
     {
         var go = new GameObject(name);
         go.AddComponent<NetworkIdentity>();
