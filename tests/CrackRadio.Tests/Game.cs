@@ -38,7 +38,7 @@ namespace CrackRadio.Tests
             Directory.CreateDirectory(Path.Combine(Dir, "CustomRadio", "03 - Empty"));
             File.WriteAllText(Path.Combine(Dir, "CustomRadio", "03 - Empty", "notes.txt"), "no audio");
             Directory.CreateDirectory(Path.Combine(Dir, "CustomRadio", "04 - Live"));
-            File.WriteAllText(Path.Combine(Dir, "CustomRadio", "04 - Live", "live.m3u"), $"#EXTM3U\nhttp://127.0.0.1:{Serve(Aac)}/live.aac\n");
+            File.WriteAllText(Path.Combine(Dir, "CustomRadio", "04 - Live", "live.m3u"), $"#EXTM3U\nhttp://127.0.0.1:{Serve(s => s.Write(Aac))}/live.aac\n");
             Console.SetOut(TextWriter.Synchronized(Log));
             World = new World(Dir);
         }
@@ -85,8 +85,8 @@ namespace CrackRadio.Tests
             return output.Result;
         }
 
-        /// <summary>Answers every HTTP request on 127.0.0.1 with the body, then closes.</summary>
-        static int Serve(byte[] body)
+        /// <summary>Answers every HTTP request on 127.0.0.1 with what write sends, then closes.</summary>
+        public static int Serve(Action<Stream> write)
         {
             var listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();
@@ -98,7 +98,7 @@ namespace CrackRadio.Tests
                         var s = client.GetStream();
                         _ = s.Read(new byte[4096]);
                         s.Write("HTTP/1.0 200 OK\r\nContent-Type: audio/aac\r\n\r\n"u8);
-                        s.Write(body);
+                        write(s);
                     }
             }) { IsBackground = true }.Start();
             return ((IPEndPoint)listener.LocalEndpoint).Port;

@@ -48,6 +48,9 @@ namespace CrackRadio.Tests
             Assert.Equal("station 6", world.Do("station 6"));
             Assert.Equal("station 6", world.Do("station 7"));
             Assert.Equal("station 0", world.Do("next"));
+            world.Radio.Networkstation = 9;
+            world.Radio.OnStartServer();
+            Assert.Equal(0, world.Radio.Networkstation);
             var four = world.Radio.Stations.Take(4).ToArray();
             var own = Stations.Custom.ToList();
             Plugin.IncludeVanilla.Value = false;

@@ -1,6 +1,9 @@
 using System;
 using System.IO;
+using System.Collections.Generic;
 using System.Linq;
+using System.Reflection;
+using System.Threading;
 using Mirror;
 using Xunit;
 
@@ -64,6 +67,31 @@ namespace CrackRadio.Tests
             w.WriteInt(1000);
             for (int i = 0; i < 1000; i++) { w.WriteString("x"); w.WriteBool(false); }
             Assert.Equal(RadioPatches.MaxIndex, Reader<ListMsg>.read(new NetworkReader(w.ToArray())).Names.Length);
+        }
+
+        [Fact]
+        public void SourceResyncsWhenDryAndDropsFramesTooFarAhead()
+        {
+            Game.Host();
+            int second = 0;
+            for (int n = 0, i = 0; n < 44; n++) second = i += Adts.Frame(Game.Aac, i, Game.Aac.Length);
+            var sent = Game.Serve(s =>
+            {
+                s.Write(Game.Aac, 0, second);
+                Thread.Sleep(3000);
+                for (int i = 0; i < 8; i++) s.Write(Game.Aac);
+            });
+            var chunks = new List<(double At, ChunkMsg Msg)>();
+            NetworkClient.ReplaceHandler<ChunkMsg>(m => { if (m.Station == 9) chunks.Add((GameTime.Now, m)); });
+            var source = new StreamSource(9, $"http://127.0.0.1:{sent}/dry.aac");
+            try { Game.Until(() => { source.Tick(true); return Log.Contains($":{sent}/dry.aac dropped"); }); }
+            finally
+            {
+                source.Stop();
+                NetworkClient.ReplaceHandler((Action<ChunkMsg>)typeof(Net).GetMethod("OnChunk", BindingFlags.NonPublic | BindingFlags.Static).CreateDelegate(typeof(Action<ChunkMsg>)));
+            }
+            Assert.Contains($":{sent}/dry.aac ran dry", Log);
+            Assert.InRange(chunks.Max(c => c.Msg.Air - c.At), 17, 18);
         }
 
         [Fact]
