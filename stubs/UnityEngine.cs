@@ -11,10 +11,10 @@ using N = System.Numerics;
 
 namespace UnityEngine
 {
-    public enum HideFlags { None = 0, HideAndDontSave = 61 }
+    public enum HideFlags { HideAndDontSave = 61 }
     public enum FindObjectsSortMode { None }
-    public enum QueryTriggerInteraction { UseGlobal, Ignore, Collide }
-    public enum AudioType { UNKNOWN = 0, MPEG = 13, OGGVORBIS = 14, WAV = 20 }
+    public enum QueryTriggerInteraction { Ignore = 1 }
+    public enum AudioType { MPEG = 13, OGGVORBIS = 14, WAV = 20 }
 
     /// <summary>The stand-in's frame loop: the example host and the tests drive it.</summary>
     public static class Engine

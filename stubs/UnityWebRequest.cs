@@ -20,7 +20,7 @@ namespace UnityEngine.Networking
 
     public class UnityWebRequest : IDisposable
     {
-        public enum Result { InProgress, Success, ConnectionError, ProtocolError, DataProcessingError }
+        public enum Result { InProgress, Success, ConnectionError, DataProcessingError }
 
         static readonly HttpClient http = new HttpClient { Timeout = Timeout.InfiniteTimeSpan };
         readonly ConcurrentQueue<byte[]> got = new ConcurrentQueue<byte[]>();
