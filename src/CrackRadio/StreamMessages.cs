@@ -18,9 +18,10 @@ namespace CrackRadio
         /// <summary>Total byte length if a complete frame begins at <paramref name="i"/>; zero if no plausible frame; negative if incomplete.</summary>
         public static int Frame(byte[] b, int i, int end)
         {
-            // Needs all seven header bytes. Checks the 12-bit sync with the layer bits zero, and
-            // rejects sample-rate indexes 13 to 15, which have no table entry.
-            if (i + 7 > end || b[i] != 0xFF || (b[i + 1] & 0xF6) != 0xF0 || ((b[i + 2] >> 2) & 0xF) >= Rates.Length)
+            // Needs all seven header bytes; fewer is incomplete. Checks the 12-bit sync with the
+            // layer bits zero, and rejects sample-rate indexes 13 to 15, which have no table entry.
+            if (i + 7 > end) return -1;
+            if (b[i] != 0xFF || (b[i + 1] & 0xF6) != 0xF0 || ((b[i + 2] >> 2) & 0xF) >= Rates.Length)
                 return 0;
 
             var len = ((b[i + 3] & 3) << 11) | (b[i + 4] << 3) | (b[i + 5] >> 5);

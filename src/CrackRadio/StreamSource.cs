@@ -97,6 +97,7 @@ namespace CrackRadio
             _req = null;
             _pipe = null;
             _batch.Clear();
+            _batchLen = 0;
         }
 
         /// <summary>Splits the received bytes into ADTS frames and schedules each.</summary>

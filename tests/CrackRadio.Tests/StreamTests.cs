@@ -101,6 +101,7 @@ namespace CrackRadio.Tests
             int len = Adts.Frame(aac, 0, aac.Length);
             Assert.True(len > 7);
             Assert.Equal(-1, Adts.Frame(aac, 0, len - 1));
+            Assert.Equal(-1, Adts.Frame(aac, 0, 3));
             var junk = new byte[] { 1, 0xFF, 0 }.Concat(aac).ToArray();
             Assert.Equal(0, Adts.Frame(junk, 1, junk.Length));
             Assert.Equal(len, Adts.Frame(junk, 3, junk.Length));
