@@ -15,7 +15,7 @@ using UnityEngine.Networking;
 
 namespace CrackRadio
 {
-    [BepInPlugin("com.pelvitra.crack.radio", "CRACK Custom Radio", "0.1.0")]
+    [BepInPlugin(Guid, Name, Version)]
     public class Plugin : BaseUnityPlugin
     {
         public const string Guid = "com.pelvitra.crack.radio";
