@@ -25,16 +25,16 @@ namespace CrackRadio
 
         static int[] Shelf(CartCargoBed bed)
         {
-            int[] slot;
-            if (shelves.TryGetValue(bed, out slot)) return slot;
+            int[] shelf;
+            if (shelves.TryGetValue(bed, out shelf)) return shelf;
             Transform[] all = Slots(bed) ?? new Transform[0];
             // Only box beds get a shelf; an empty shelf lets every patch below fall through to the
             // unpatched behaviour.
-            slot = bed.Accepts != CartCargoBed.CargoKind.Box ? new int[0]
+            shelf = bed.Accepts != CartCargoBed.CargoKind.Box ? new int[0]
                 : Enumerable.Range(0, all.Length).Where(i => all[i] != null && bed.transform.InverseTransformPoint(all[i].position).y > ShelfHeight).ToArray();
             // Destroyed beds compare equal to null, so pruning only drops despawned entries.
             if (shelves.Count > 64) shelves.Keys.Where(b => b == null).ToList().ForEach(b => shelves.Remove(b)); // bed despawned
-            return shelves[bed] = slot;
+            return shelves[bed] = shelf;
         }
 
         /// <summary>

@@ -26,10 +26,10 @@ namespace CrackRadio
 
         static string Key(string file)
         {
-            FileInfo i = new FileInfo(file);
+            FileInfo info = new FileInfo(file);
             // Length and write time are part of the key, so a replaced or edited file is measured
             // again and its stale line is never matched.
-            return string.Format("{0}\t{1}\t{2}", i.Length, i.LastWriteTimeUtc.Ticks, i.FullName);
+            return string.Format("{0}\t{1}\t{2}", info.Length, info.LastWriteTimeUtc.Ticks, info.FullName);
         }
 
         internal static void LoadCache(string path)

@@ -57,9 +57,9 @@ namespace CrackMods.Shared
 
         internal static string Describe(string host, string local)
         {
-            Dictionary<string, string> Parse(string br) =>
-                (br ?? "").Split(';').Where(bs => bs.Contains("="))
-                    .ToDictionary(bt => bt.Substring(0, bt.IndexOf('=')), bu => bu.Substring(bu.IndexOf('=') + 1));
+            Dictionary<string, string> Parse(string token) =>
+                (token ?? "").Split(';').Where(pair => pair.Contains("="))
+                    .ToDictionary(pair => pair.Substring(0, pair.IndexOf('=')), pair => pair.Substring(pair.IndexOf('=') + 1));
             var theirs = Parse(host);
             var ours = Parse(local);
             var problems = new List<string>();
