@@ -72,7 +72,7 @@ namespace CrackRadio
             // Nearest by squared distance from the item; -1 when no free slot is left off the
             // shelf, which refuses the item.
             int other = Enumerable.Range(0, all.Length).Where(i => !shelf.Contains(i) && all[i] != null && Free(__instance, i))
-                .OrderBy(i => ((all[i].position) - bucket.transform.position).sqrMagnitude).DefaultIfEmpty(-1).First();
+                .OrderBy(i => (all[i].position - bucket.transform.position).sqrMagnitude).DefaultIfEmpty(-1).First();
             if (other >= 0) { slot = other; return true; }
             __result = false; return false;
         }

@@ -74,7 +74,7 @@ namespace CrackRadio
 
         public void Tick()
         {
-            _slot.volume = Mathf.Clamp01(0.7f * Plugin.Volume.Value);
+            _slot.volume = Mathf.Clamp01(Loudness.VanillaVolume * Plugin.Volume.Value);
 
             // Decoding runs on the worker; placing into the clip happens here on the main thread.
             while (true) { Decoded d; lock (_done) { if (_done.Count == 0) break; d = _done.Dequeue(); } Place(d); }

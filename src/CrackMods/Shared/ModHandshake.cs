@@ -33,7 +33,7 @@ namespace CrackMods.Shared
                     s += "+" + prop.GetValue(null, null);
                 parts.Add(s);
             }
-            return string.Join(";", parts.ToArray());
+            return string.Join(";", parts);
         }
 
         static bool IsLeader(string ownGuid)
@@ -70,7 +70,7 @@ namespace CrackMods.Shared
                 if (h != o)
                     problems.Add(name + ": host " + (h ?? "doesn't have it") + ", you " + (o ?? "don't have it"));
             }
-            return "CrackMods don't match the host. " + string.Join(". ", problems.ToArray());
+            return "CrackMods don't match the host. " + string.Join(". ", problems);
         }
 
         [HarmonyPatch(typeof(SteamLobby), "OnLobbyCreated")]
